@@ -1,0 +1,17 @@
+using System;
+
+namespace RevitConverter
+{
+    public class InvalidRevitFileException : Exception
+    {
+        public InvalidRevitFileException()
+        {
+        }
+    }
+    public class RevitFileOpenFailedException : System.Exception
+    {
+        public RevitFileOpenFailedException()
+        {
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using Autodesk.Revit.DB;
+using RevitConverter.RhinoInterface.Rhino;
+
+namespace RevitConverter
+{
+    public class RevitMaterial
+    {
+        public string name;
+        public Autodesk.Revit.DB.Color color;
+        public AssetWrapper asset;
+        public float glossiness;
+        public float transparency;
+    }
+}

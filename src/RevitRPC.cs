@@ -1,0 +1,15 @@
+using Autodesk.Revit.DB;
+using RevitConverter.RhinoInterface.Rhino;
+using System.Collections.Generic;
+
+namespace RevitConverter
+{
+    class RevitRPC
+    {
+        public string name;
+        public string referringName;
+        public AssetWrapper asset;
+        public Autodesk.Revit.DB.Transform transform;
+        public IList<Property> properties;
+    }
+}
