@@ -1,6 +1,4 @@
 using Autodesk.Revit.DB;
-using RevitConverter.RhinoInterface;
-using RevitConverter.RhinoInterface.Rhino;
 
 namespace RevitConverter
 {

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using RevitConverter.RhinoInterface.Rhino;
 using System.Collections.Generic;
 
 namespace RevitConverter
