@@ -53,7 +53,8 @@ namespace RevitConverter
             {
                 foreach (var item in _queue.GetConsumingEnumerable())
                 {
-                    item.Item2?.SetResult(Send(item.Item1));
+                    string answer = Send(item.Item1);
+                    item.Item2?.SetResult(answer);
                 }
             });
             _sender.Start();
