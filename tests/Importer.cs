@@ -38,7 +38,7 @@ namespace RevitConverter.Tests
         public static string Install(int version, string registry = null, string root = null)
         {
             registry = registry ?? NewFolder();
-            Run("bash", $"\"{Root}/stubs/install-rce\" \"{registry}\" {version} {root}", null);
+            Exec("bash", $"\"{Root}/stubs/install-rce\" \"{registry}\" {version} {root}", null);
             return registry;
         }
 
@@ -50,14 +50,14 @@ namespace RevitConverter.Tests
             string dataFile = new[] { "tests/data", "samples" }.Select(d => Path.Combine(Root, d, model)).FirstOrDefault(File.Exists);
             File.WriteAllText(modelFile, dataFile != null ? File.ReadAllText(dataFile) : model);
             string rvt = Path.Combine(folder, "model.rvt");
-            Run("bash", $"\"{Root}/stubs/make-rvt\" \"{modelFile}\" \"{build}\" \"{rvt}\"", null);
+            Exec("bash", $"\"{Root}/stubs/make-rvt\" \"{modelFile}\" \"{build}\" \"{rvt}\"", null);
             return Start(rvt, options, registry ?? Registry, folder);
         }
 
         public static Import Start(string rvt, string options, string registry, string folder)
         {
             File.WriteAllText(Path.Combine(folder, "options.txt"), $"projectFolder={folder}\n{options}");
-            var process = Run("mono", $"\"{Root}/stubs/MaxImporter/bin/Debug/net48/MaxImporter.exe\" \"{Root}/src/bin/Debug/net48/Revit_converter.exe\" \"{rvt}\" \"{folder}/options.txt\"", registry);
+            var process = Exec("mono", $"\"{Root}/stubs/MaxImporter/bin/Debug/net48/MaxImporter.exe\" \"{Root}/src/bin/Debug/net48/Revit_converter.exe\" \"{rvt}\" \"{folder}/options.txt\"", registry);
             return new Import
             {
                 ExitCode = process.Item1,
@@ -67,7 +67,7 @@ namespace RevitConverter.Tests
             };
         }
 
-        public static Tuple<int, string, string> Run(string program, string arguments, string registry)
+        public static Tuple<int, string, string> Exec(string program, string arguments, string registry)
         {
             var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             if (registry != null)
