@@ -572,7 +572,7 @@ namespace RevitConverter
             if (mIfStair.Peek())
                 mStairComponentList.Add(sessionId);
 
-            string id = string.Format("[{0},{1}]", -1, sessionId);
+            string id = string.Format("[{0},{1}]", mIfLinkDoc.Count() == 0 ? "-1" : mDocInstanceStack.Peek().guid.ToString(), sessionId);
             mGeometryIdStack.Push(id);
             if ((!mIfGeomModified.Peek()) && mInstanceList.Contains(id))
             {

@@ -46,12 +46,17 @@ namespace RevitConverter.Tests
         public static Import Run(string model, string options, string build = Build2024, string registry = null)
         {
             string folder = NewFolder();
-            string modelFile = Path.Combine(folder, "model.txt");
+            return Start(MakeRvt(folder, "model", model, build), options, registry ?? Registry, folder);
+        }
+
+        public static string MakeRvt(string folder, string name, string model, string build = Build2024)
+        {
+            string modelFile = Path.Combine(folder, name + ".txt");
             string dataFile = new[] { "tests/data", "samples" }.Select(d => Path.Combine(Root, d, model)).FirstOrDefault(File.Exists);
             File.WriteAllText(modelFile, dataFile != null ? File.ReadAllText(dataFile) : model);
-            string rvt = Path.Combine(folder, "model.rvt");
+            string rvt = Path.Combine(folder, name + ".rvt");
             Exec("bash", $"\"{Root}/stubs/make-rvt\" \"{modelFile}\" \"{build}\" \"{rvt}\"", null);
-            return Start(rvt, options, registry ?? Registry, folder);
+            return rvt;
         }
 
         public static Import Start(string rvt, string options, string registry, string folder)
