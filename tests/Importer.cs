@@ -75,6 +75,7 @@ namespace RevitConverter.Tests
         public static Tuple<int, string, string> Exec(string program, string arguments, string registry)
         {
             var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["TZ"] = "UTC";
             if (registry != null)
                 info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             using (var process = Process.Start(info))
