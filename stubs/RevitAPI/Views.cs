@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
     public enum LightingSource
     {
         ExteriorSun,
-        ExteriorSunAndArtificial,
         PhysicalMoonlight,
         PhysicalMoonAndSkylight
     }
