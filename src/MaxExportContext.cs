@@ -183,8 +183,8 @@ namespace RevitConverter
         private RevitElement CreateRevitElement(Element element)
         {
             string categoryName = element.GetCategorySafe()?.Name;
-            string familyName = element.get_Parameter(BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM).AsValueString();
-            string familyTypeName = element.get_Parameter(BuiltInParameter.SYMBOL_NAME_PARAM).AsValueString();
+            string familyName = element.get_Parameter(BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM)?.AsValueString();
+            string familyTypeName = element.get_Parameter(BuiltInParameter.SYMBOL_NAME_PARAM)?.AsValueString();
 
             if (familyName == null)
                 familyName = categoryName;

@@ -50,6 +50,7 @@ namespace RevitConverter.Tests
             Assert.Equal(new[] { "3,0,0", "2,0,0", "3,1,0" }, Placed(import, "Panel P [1]"));
             var wall = import.Of("mesh").Single(m => Import.Get(m, "id").EndsWith(",2]"));
             Assert.Equal("Generic", Import.Get(wall, "material"));
+            Assert.Contains(import.Of("instance"), i => Import.Get(i, "name") == "Walls  [2]");
             Assert.Equal("0,0,0,0,0,0", Import.Get(wall, "normalfaces"));
         }
 

@@ -107,7 +107,7 @@ namespace Autodesk.Revit.DB
         {
             ElementType type = this as ElementType ?? Type;
             string value = parameterId == BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM ? type?.FamilyName : type?.Name;
-            return new Parameter(parameterId.ToString(), value);
+            return type == null ? null : new Parameter(parameterId.ToString(), value);
         }
 
         public GeometryElement get_Geometry(Options options)
