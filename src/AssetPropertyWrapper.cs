@@ -87,7 +87,7 @@ namespace RevitConverter
             {
                 return GetEnumerableValueAsString(value as IEnumerable);
             }
-            return value.ToString();
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         public string GetDistanceValueAsString()
@@ -140,7 +140,7 @@ namespace RevitConverter
             var sb = new System.Text.StringBuilder();
             foreach (var item in list)
             {
-                sb.Append(item).Append("|");
+                sb.Append(Convert.ToString(item, CultureInfo.InvariantCulture)).Append("|");
             }
             return sb.ToString();
         }

@@ -76,6 +76,7 @@ namespace RevitConverter.Tests
         {
             var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             info.EnvironmentVariables["TZ"] = "UTC";
+            info.EnvironmentVariables["LANG"] = "de_DE.UTF-8";
             if (registry != null)
                 info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             using (var process = Process.Start(info))
