@@ -69,7 +69,7 @@ namespace RevitConverter
             float sunIntensityMultiplier = 100.0f;
             northDirection = (float)(northAngle / DegreeToRadianScale);
             DateTime dateTime = sunAndSkySettings.StartDateAndTime;
-            DateTime localTime = dateTime.ToLocalTime();
+            DateTime localTime = dateTime.AddHours(sunAndSkySettings.TimeZone);
             float timeZone = (float)sunAndSkySettings.TimeZone;
             float longitude = (float)(sunAndSkySettings.Longitude / DegreeToRadianScale);
             float latitude = (float)(sunAndSkySettings.Latitude / DegreeToRadianScale);

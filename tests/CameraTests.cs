@@ -19,7 +19,7 @@ namespace RevitConverter.Tests
         }
 
         [Theory]
-        [InlineData(0, "moon=0 intensity=100 distance=400 north=10 date=2026-06-21 15:30 dst=1 timezone=-5 longitude=-71.06 latitude=42.36 azimuth=30 altitude=40 sun=1 ev100=13 highlights=0.3 midtones=1 shadows=0.1 saturation=1.1 whitebalance=5500")]
+        [InlineData(0, "moon=0 intensity=100 distance=400 north=10 date=2026-06-21 10:30 dst=1 timezone=-5 longitude=-71.06 latitude=42.36 azimuth=30 altitude=40 sun=1 ev100=13 highlights=0.3 midtones=1 shadows=0.1 saturation=1.1 whitebalance=5500")]
         [InlineData(1, "moon=1 intensity=100 distance=400 north=10 date=2026-06-21 12:00 dst=0 timezone=0 longitude=0 latitude=0 azimuth=290 altitude=40 sun=0 ev100=14 highlights=0 midtones=1 shadows=0 saturation=1 whitebalance=6500")]
         public void DaylightCarriesTheSunPlaceTimeAndExposureOfTheView(int view, string daylight)
         {
