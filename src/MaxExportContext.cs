@@ -27,7 +27,7 @@ namespace RevitConverter
             public Config.CombineOption CombineMode;
             public int DetailLevel = 8;
             public IDictionary<string, HashSet<RevitElement>> ExpectedCombinedObjectsCompositions;
-            public string IesFolder;
+            public string IesFolder = Path.GetTempPath();
         }
 
         public class GeometryBlackList

@@ -138,12 +138,12 @@ namespace RevitConverter
 
         public static bool operator ==(ParameterTypeWrapper wrapped1, ParameterTypeWrapper wrapped2)
         {
-            return wrapped1.Equals(wrapped2);
+            return Equals(wrapped1, wrapped2);
         }
 
         public static bool operator !=(ParameterTypeWrapper wrapped1, ParameterTypeWrapper wrapped2)
         {
-            return !wrapped1.Equals(wrapped2);
+            return !Equals(wrapped1, wrapped2);
         }
     }
 }
