@@ -256,13 +256,17 @@ namespace RevitConverter
                     if (viewList.Count <= 0)
                     {
                         Util.LogError(Config.Message.Error_ViewNotFound);
+                        revitDocument.Close(false);
                         return -1;
                     }
 
                     Config.RevitImportOption = maxBridge.GetUserImportOptions(viewList);
                     var idx = Config.RevitImportOption.viewToUse;
                     if (-1 == idx)
+                    {
+                        revitDocument.Close(false);
                         return 0; // Aborting import
+                    }
 
                     Util.Log($"RevitImportOption view={Config.RevitImportOption.viewToUse}" +
                         $" viewDetail={Config.RevitImportOption.viewDetail}" +
@@ -381,6 +385,7 @@ namespace RevitConverter
                         var customExporter = new CustomExporter(revitDocument, filterContext);
 
                         CompatibilityShims.ExportShim(customExporter, view);
+                        customExporter.Dispose();
                         combinedObjectCompositions 
                             = filterContext.CombinedObjectCompositions;
 
@@ -469,6 +474,7 @@ namespace RevitConverter
                     if (Config.RevitImportOption.importCamera == 0)
                     {
                         CompatibilityShims.ExportShim(mainExporter, view);
+                        mainExporter.Dispose();
                     }
                     else
                     {

@@ -63,6 +63,9 @@ namespace RevitConverter
                                 ExtractMajorVersion(
                                     new string(Encoding.Unicode.GetChars(reader.ReadBytes(2 * reader.ReadInt32()))));
                             if (string.IsNullOrEmpty(buildVersion)) throw new InvalidRevitFileException();
+                            Marshal.ReleaseComObject(str);
+                            Marshal.ReleaseComObject(stg);
+                            Marshal.ReleaseComObject(stgRaw);
                             return buildVersion;
                         }
                     }
