@@ -474,7 +474,6 @@ namespace RevitConverter
                     if (Config.RevitImportOption.importCamera == 0)
                     {
                         CompatibilityShims.ExportShim(mainExporter, view);
-                        mainExporter.Dispose();
                     }
                     else
                     {
@@ -506,10 +505,10 @@ namespace RevitConverter
                             }
                             CompatibilityShims.ExportShim(mainExporter, v);
                         }
-
-                        // Free memory from possibly processed geometry
-                        mainExporter.Dispose();
                     }
+
+                    // Free memory from possibly processed geometry
+                    mainExporter.Dispose();
 
                     // Extract collected BIM to 3ds Max
                     foreach (var nestedListOfElementsByHierarchy in context.BimQueries)
