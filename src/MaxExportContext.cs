@@ -38,7 +38,7 @@ namespace RevitConverter
         }
 
         private MaxBridge _bridge = MaxBridge.Instance;
-        private int mCollusionId = 10000000;
+        private int mCollisionId = 10000000;
         private Document mDoc;
         private Options mGeomOption = new Options();
         private Stack<RevitDocumentInstance> mDocInstanceStack;
@@ -48,7 +48,7 @@ namespace RevitConverter
         private Stack<string> mGeometryIdStack = new Stack<string>();
         private IList<string> mInstanceList = new List<string>();
 
-        private Stack<bool> mHashMesh = new Stack<bool>();
+        private Stack<bool> mHasMesh = new Stack<bool>();
         private Stack<bool> mIfStair = new Stack<bool>();
         private IList<int> mStairComponentList = new List<int>();
         private Stack<bool> mIfGeomModified = new Stack<bool>();
@@ -294,7 +294,7 @@ namespace RevitConverter
             string id = string.Format("[{0},{1}]", mDocInstanceStack.Peek().guid, sessionId);
 
             mGeometryIdStack.Push(id);
-            mHashMesh.Push(false);
+            mHasMesh.Push(false);
 
             if (element is FamilyInstance familyInstance)
             {
@@ -404,7 +404,7 @@ namespace RevitConverter
             string id = mGeometryIdStack.Pop();
             RevitElement curRevitElement = mCurElementStack.Pop();
             bool skip = mSkipActionStack.Pop();
-            bool hasMeshGeo = mHashMesh.Pop();
+            bool hasMeshGeo = mHasMesh.Pop();
             mIfGeomModified.Pop();
 
             if (mIfStair.Count() != 0)
@@ -562,12 +562,12 @@ namespace RevitConverter
             Transform transform;
             transform = node.GetTransform();
             PushTransform(transform);
-            mHashMesh.Push(false);
+            mHasMesh.Push(false);
 
             int sessionId = node.GetSymbolIdShim().IntegerValue;
 
             if (!mInSectionBox)
-                sessionId = ++mCollusionId;
+                sessionId = ++mCollisionId;
 
             if (mIfStair.Peek())
                 mStairComponentList.Add(sessionId);
@@ -596,7 +596,7 @@ namespace RevitConverter
             };
 
             bool skip = mSkipActionStack.Pop();
-            bool hasMeshGeo = mHashMesh.Pop();
+            bool hasMeshGeo = mHasMesh.Pop();
             if (hasMeshGeo && (!skip))
             {
                 mCurElementStack.Peek().geometries.Add(revitInstance);
@@ -913,10 +913,10 @@ namespace RevitConverter
             var revitMesh = new RevitMesh(
                 mGeometryIdStack.Peek(), mCurMatId, triangleArr, vertexArr, normalFaceIndexArray, uvArr, uvFaceIndexArray, normalArr);
 
-            if (!mHashMesh.Peek())
+            if (!mHasMesh.Peek())
             {
-                mHashMesh.Pop();
-                mHashMesh.Push(true);
+                mHasMesh.Pop();
+                mHasMesh.Push(true);
             }
 
             Meshes.Add(revitMesh);
