@@ -14,34 +14,34 @@ namespace RevitConverter
             switch (combineMode)
             {
                 case Config.CombineOption.ByCategory:
-                    polymeshList = combinedDataList.Where(CombinedData => CombinedData.Category == queryStr)
-                                                    .Select(CombinedData =>
-                                                    Util.TransformMesh(CombinedData.Polymesh, CombinedData.Transform, CombinedData.Transform.Determinant < 0 ? true : false)).ToList();
+                    polymeshList = combinedDataList.Where(d => d.Category == queryStr)
+                                                    .Select(d =>
+                                                    Util.TransformMesh(d.Polymesh, d.Transform, d.Transform.Determinant < 0)).ToList();
                     break;
 
                 case Config.CombineOption.ByFamilyType:
-                    polymeshList = combinedDataList.Where(CombinedData => CombinedData.FamilyType == queryStr)
-                                                    .Select(CombinedData =>
-                                                    Util.TransformMesh(CombinedData.Polymesh, CombinedData.Transform, CombinedData.Transform.Determinant < 0 ? true : false)).ToList();
+                    polymeshList = combinedDataList.Where(d => d.FamilyType == queryStr)
+                                                    .Select(d =>
+                                                    Util.TransformMesh(d.Polymesh, d.Transform, d.Transform.Determinant < 0)).ToList();
                     break;
                 case Config.CombineOption.ByMaterial:
-                    polymeshList = combinedDataList.Where(CombinedData => CombinedData.Polymesh.MatId == queryStr)
-                                                    .Select(CombinedData =>
-                                                    Util.TransformMesh(CombinedData.Polymesh, CombinedData.Transform, CombinedData.Transform.Determinant < 0 ? true : false)).ToList();
+                    polymeshList = combinedDataList.Where(d => d.Polymesh.MatId == queryStr)
+                                                    .Select(d =>
+                                                    Util.TransformMesh(d.Polymesh, d.Transform, d.Transform.Determinant < 0)).ToList();
                     break;
                 case Config.CombineOption.ByCategoryMaterial:
-                    polymeshList = combinedDataList.Where(CombinedData => CombinedData.Category + "_" + CombinedData.Polymesh.MatId == queryStr)
-                                                    .Select(CombinedData =>
-                                                    Util.TransformMesh(CombinedData.Polymesh, CombinedData.Transform, CombinedData.Transform.Determinant < 0 ? true : false)).ToList();
+                    polymeshList = combinedDataList.Where(d => d.Category + "_" + d.Polymesh.MatId == queryStr)
+                                                    .Select(d =>
+                                                    Util.TransformMesh(d.Polymesh, d.Transform, d.Transform.Determinant < 0)).ToList();
                     break;
                 case Config.CombineOption.ByFamilyMaterial:
-                    polymeshList = combinedDataList.Where(CombinedData => CombinedData.FamilyType + "_" + CombinedData.Polymesh.MatId == queryStr)
-                                                    .Select(CombinedData =>
-                                                    Util.TransformMesh(CombinedData.Polymesh, CombinedData.Transform, CombinedData.Transform.Determinant < 0 ? true : false)).ToList();
+                    polymeshList = combinedDataList.Where(d => d.FamilyType + "_" + d.Polymesh.MatId == queryStr)
+                                                    .Select(d =>
+                                                    Util.TransformMesh(d.Polymesh, d.Transform, d.Transform.Determinant < 0)).ToList();
                     break;
                 case Config.CombineOption.AsOneObject:
-                    polymeshList = combinedDataList.Select(CombinedData =>
-                                                    Util.TransformMesh(CombinedData.Polymesh, CombinedData.Transform, CombinedData.Transform.Determinant < 0 ? true : false)).ToList();
+                    polymeshList = combinedDataList.Select(d =>
+                                                    Util.TransformMesh(d.Polymesh, d.Transform, d.Transform.Determinant < 0)).ToList();
                     break;
 
             }
@@ -49,16 +49,16 @@ namespace RevitConverter
             return polymeshList;
         }
 
-        public static IList<CombinedData> BuildCombineData(IEnumerable<RevitElement> todoElemList, IEnumerable<RevitMesh> todoMeshList)
+        public static IList<CombinedData> BuildCombineData(IEnumerable<RevitElement> elements, IEnumerable<RevitMesh> meshes)
         {
-            if (todoElemList == null || todoMeshList == null) return null;
+            if (elements == null || meshes == null) return null;
             IList<CombinedData> combinedDataList = new List<CombinedData>();
 
-            foreach (RevitElement element in todoElemList)
+            foreach (RevitElement element in elements)
             {
                 foreach (RevitGeometry subGeometry in element.geometries)
                 {
-                    foreach (RevitMesh mesh in todoMeshList.Where(RevitMesh => RevitMesh.GeoId == subGeometry.id))
+                    foreach (RevitMesh mesh in meshes.Where(m => m.GeoId == subGeometry.id))
                     {
                         CombinedData combinedData = new CombinedData();
                         combinedData.Category = element.category;
@@ -81,10 +81,10 @@ namespace RevitConverter
             switch (combineMode)
             {
                 case Config.CombineOption.ByCategory:
-                    combinedPlusInfo = combinedDataList.Where(CombinedData => CombinedData.Category == queryStr).First();
+                    combinedPlusInfo = combinedDataList.Where(d => d.Category == queryStr).First();
                     break;
                 case Config.CombineOption.ByFamilyType:
-                    combinedPlusInfo = combinedDataList.Where(CombinedData => CombinedData.FamilyType == queryStr).First();
+                    combinedPlusInfo = combinedDataList.Where(d => d.FamilyType == queryStr).First();
                     break;
             }
             return combinedPlusInfo;

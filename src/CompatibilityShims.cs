@@ -78,10 +78,10 @@ namespace RevitConverter
                 throw new TypeLoadException("No members found for InstanceNode.GetSymbolId or InstanceNode.GetSymbolGeometryId");
             }
 
-            Type SymbolGeometryIdType = Type.GetType("Autodesk.Revit.DB.SymbolGeometryId, RevitAPI");
-            if (SymbolGeometryIdType != null)
+            Type symbolGeometryIdType = Type.GetType("Autodesk.Revit.DB.SymbolGeometryId, RevitAPI");
+            if (symbolGeometryIdType != null)
             {
-                _symbolGeometryIdSymbolIdProperty = SymbolGeometryIdType.GetProperty("SymbolId");
+                _symbolGeometryIdSymbolIdProperty = symbolGeometryIdType.GetProperty("SymbolId");
             }
         }
 
@@ -109,8 +109,8 @@ namespace RevitConverter
         {
             if (_instanceNodeGetSymbolGeometryIdMethod != null)
             {
-                var object_SymbolGeometryId = _instanceNodeGetSymbolGeometryIdMethod.Invoke(instanceNode, new object[] { });
-                return (ElementId)_symbolGeometryIdSymbolIdProperty.GetValue(object_SymbolGeometryId);
+                var symbolGeometryId = _instanceNodeGetSymbolGeometryIdMethod.Invoke(instanceNode, new object[] { });
+                return (ElementId)_symbolGeometryIdSymbolIdProperty.GetValue(symbolGeometryId);
             }
             else
             {

@@ -951,9 +951,9 @@ namespace RevitConverter
                 bimParamBuffer += Util.FormatParameter(property.name, property.value);
             }
 
-            foreach (AssetPropertyExtractor.RevitAsset valueFromWrapper in new AssetPropertyExtractor(revitRPC.asset, revitRPC.name))
+            foreach (AssetPropertyExtractor.RevitAsset rpcAsset in new AssetPropertyExtractor(revitRPC.asset, revitRPC.name))
             {
-                foreach (AssetPropertyExtractor.Property property in valueFromWrapper.properties)
+                foreach (AssetPropertyExtractor.Property property in rpcAsset.properties)
                 {
                     string propKey = property.name;
                     string propValue = property.value;
@@ -1069,11 +1069,11 @@ namespace RevitConverter
             if (!element.geometries.Any())
                 return;
 
-            bool seperateTransform = element.geometries.Count() != 1;
+            bool separateTransform = element.geometries.Count() != 1;
 
             RevitGeometry subGeometry = element.geometries.First();
 
-            if (seperateTransform)
+            if (separateTransform)
             {
                 subGeometry = new RevitGeometry
                 {
@@ -1100,16 +1100,16 @@ namespace RevitConverter
             foreach (RevitGeometry geometry in element.geometries)
             {
                 // Transform the mesh if needed
-                foreach (RevitMesh RevitMesh in Meshes.Where(RevitMesh => RevitMesh.GeoId == geometry.id))
+                foreach (RevitMesh mesh in Meshes.Where(m => m.GeoId == geometry.id))
                 {
                     var flipFace = geometry.transform != null && geometry.transform.Determinant < 0;
-                    var trans = seperateTransform ? geometry.transform : Transform.Identity;
-                    var tRevitMesh = Util.TransformMesh(RevitMesh, trans, flipFace);
+                    var trans = separateTransform ? geometry.transform : Transform.Identity;
+                    var transformedMesh = Util.TransformMesh(mesh, trans, flipFace);
 
-                    if (seperateTransform)
-                        tRevitMesh.GeoId = subGeometry.id;
+                    if (separateTransform)
+                        transformedMesh.GeoId = subGeometry.id;
 
-                    meshes.Add(tRevitMesh);
+                    meshes.Add(transformedMesh);
                 }
             }
 
@@ -1161,7 +1161,7 @@ namespace RevitConverter
             }
         }
 
-        private IList<IntPtr> ExtractAssetProps(AssetWrapper todoAssetWrapper, string assetName, bool isLight)
+        private IList<IntPtr> ExtractAssetProps(AssetWrapper assetWrapper, string assetName, bool isLight)
         {
             List<IntPtr> assets = new List<IntPtr>();
 
@@ -1172,11 +1172,11 @@ namespace RevitConverter
                 if (isLight)
                 {
                     // export IES data to file
-                    iesFilePath = this.ExtractCachedIesFile(todoAssetWrapper);
+                    iesFilePath = this.ExtractCachedIesFile(assetWrapper);
                 }
 
                 // export asset props.
-                foreach (AssetPropertyExtractor.RevitAsset revitAsset in new AssetPropertyExtractor(todoAssetWrapper, assetName))
+                foreach (AssetPropertyExtractor.RevitAsset revitAsset in new AssetPropertyExtractor(assetWrapper, assetName))
                 {
                     var pAsset = Util.IEDB_CreateAsset(revitAsset.name);
                     foreach (AssetPropertyExtractor.Property property in revitAsset.properties)

@@ -39,10 +39,10 @@ namespace RevitConverter
             if (IsUsingPost2023API())
             {
                 //ForgeTypeId
-                var SpecType = Type.GetType("Autodesk.Revit.DB.SpecTypeId, RevitAPI");
+                var specTypeIdType = Type.GetType("Autodesk.Revit.DB.SpecTypeId, RevitAPI");
 
-                var nestedSpecTypes = new List<Type>() { SpecType };
-                nestedSpecTypes.AddRange(SpecType.GetNestedTypes());
+                var nestedSpecTypes = new List<Type>() { specTypeIdType };
+                nestedSpecTypes.AddRange(specTypeIdType.GetNestedTypes());
                 foreach (var specType in nestedSpecTypes)
                 {
                     foreach (var propertyInfo in specType.GetProperties())
@@ -60,9 +60,7 @@ namespace RevitConverter
                 //Type.TypeName => BackingType.Value
                 foreach (var type in names.Zip(values, Tuple.Create))
                 {
-                    var Key = type.Item1;
-                    var Value = type.Item2;
-                    Types[Key] = Enum.ToObject(BackingType, Value);
+                    Types[type.Item1] = Enum.ToObject(BackingType, type.Item2);
                 }
             }
             else

@@ -431,10 +431,10 @@ namespace RevitConverter
                             }
                             case Config.CombineOption.ByFamilyMaterial:
                             {
-                                var familyMaterialObjets = filterContext.CombinedObjectCompositions.Keys;
+                                var familyMaterialObjects = filterContext.CombinedObjectCompositions.Keys;
                                 filters = filterContext.GetFamilies(false);
                                 var selectFilters = filters
-                                    .Select(i => $"{i} ({familyMaterialObjets.Count(k => k.StartsWith(i))})")
+                                    .Select(i => $"{i} ({familyMaterialObjects.Count(k => k.StartsWith(i))})")
                                     .ToList();
                                 selectedFilters = maxBridge.GetSelectFilterList((int)combineMode, selectFilters);
                                 selectedFilters = selectedFilters
