@@ -553,15 +553,13 @@ namespace RevitConverter
         private void PushTransform(Transform transform)
         {
             // We have to multiply these scales
-            transform.Origin = transform.Origin * (double)Revit2MaxScaleFactor;
+            transform.Origin = transform.Origin * Revit2MaxScaleFactor;
             mTransformStack.Push(mTransformStack.Peek().Multiply(transform));
         }
 
         public RenderNodeAction OnInstanceBegin(InstanceNode node)
         {
-            Transform transform;
-            transform = node.GetTransform();
-            PushTransform(transform);
+            PushTransform(node.GetTransform());
             mHasMesh.Push(false);
 
             int sessionId = node.GetSymbolIdShim().IntegerValue;
@@ -637,10 +635,10 @@ namespace RevitConverter
             var revitLight = new RevitLight();
             revitLight.name = mCurElementStack.Peek().name;
             var referringId = mGeometryIdStack.Peek();
-            revitLight.referringName = referringId.ToString();
+            revitLight.referringName = referringId;
 
             Transform transform = node.GetTransform();
-            transform.Origin = transform.Origin * (double)Revit2MaxScaleFactor;
+            transform.Origin = transform.Origin * Revit2MaxScaleFactor;
             revitLight.transform = mTransformStack.Peek().Multiply(transform);
 
             if (!LightAssets.ContainsKey(referringId))
@@ -830,18 +828,12 @@ namespace RevitConverter
             int vertexNum = node.NumberOfPoints;
             double[] vertexArr = new double[vertexNum * 3];
             var points = node.GetPoints();
-            int vertIndex = 0, arrIndex = 0;
+            for (int pIdx = 0; pIdx < vertexNum; ++pIdx)
             {
-                while (vertIndex < vertexNum)
-                {
-                    var point = points[vertIndex];
-                    vertexArr[arrIndex * 3] = point.X * Revit2MaxScaleFactor;
-                    vertexArr[arrIndex * 3 + 1] = point.Y * Revit2MaxScaleFactor;
-                    vertexArr[arrIndex * 3 + 2] = point.Z * Revit2MaxScaleFactor;
-
-                    ++vertIndex;
-                    ++arrIndex;
-                }
+                var point = points[pIdx];
+                vertexArr[pIdx * 3] = point.X * Revit2MaxScaleFactor;
+                vertexArr[pIdx * 3 + 1] = point.Y * Revit2MaxScaleFactor;
+                vertexArr[pIdx * 3 + 2] = point.Z * Revit2MaxScaleFactor;
             }
 
             int normalNum = node.NumberOfNormals;
@@ -934,11 +926,11 @@ namespace RevitConverter
 
             var revitRPC = new RevitRPC();
             revitRPC.name = mCurElementStack.Peek().name;
-            revitRPC.referringName = mCurElementStack.Peek().id.ToString();
+            revitRPC.referringName = mCurElementStack.Peek().id;
             revitRPC.asset = node.GetAssetShim();
 
             Transform transform = node.GetTransform();
-            transform.Origin = transform.Origin * (double)Revit2MaxScaleFactor;
+            transform.Origin = transform.Origin * Revit2MaxScaleFactor;
             revitRPC.transform = mTransformStack.Peek().Multiply(transform);
             revitRPC.properties = mCurElementStack.Peek().properties;
             Util.Log(string.Format("Found RPC - {0}", revitRPC.name));
@@ -1086,8 +1078,7 @@ namespace RevitConverter
             string referringId = subGeometry.id;
             if (_exportedInstances.ContainsKey(referringId))
             {
-                double[] offset = new double[3];
-                _exportedInstances.TryGetValue(referringId, out offset);
+                _exportedInstances.TryGetValue(referringId, out double[] offset);
                 Transform offsetTrans = Transform.Identity;
                 offsetTrans.Origin -= new XYZ(offset[0], offset[1], offset[2]);
                 Util.IEDB_AppendSubGeometry(pGeometry, referringId, subGeometry.name, "", Util.ConvertMatrix(subGeometry.transform.Multiply(offsetTrans)));
@@ -1149,7 +1140,7 @@ namespace RevitConverter
                 if (revitColor.IsValid)
                 {
                     var revitMaterial = Util.IEDB_CreateAsset(material.name);
-                    float[] diffuse = new float[3] { (float)revitColor.Red / (float)255.0, (float)revitColor.Green / (float)255.0, (float)revitColor.Blue / (float)255.0 };
+                    float[] diffuse = new float[3] { revitColor.Red / 255.0f, revitColor.Green / 255.0f, revitColor.Blue / 255.0f };
                     Util.IEDB_SetAsset_Diffuse(revitMaterial, diffuse, material.glossiness, material.transparency);
                     pMaterials.Add(revitMaterial);
                 }

@@ -118,9 +118,7 @@ namespace RevitConverter
 
         public override bool Equals(object obj)
         {
-            ParameterTypeWrapper ptw = null;
-            if (obj is ParameterTypeWrapper) ptw = obj as ParameterTypeWrapper;
-            else
+            if (!(obj is ParameterTypeWrapper ptw))
             {
                 System.Diagnostics.Debug.Assert(false, "Attempting to compare with an object that is not of type ParameterTypeWrapper");
                 return false;
