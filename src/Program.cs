@@ -120,7 +120,7 @@ namespace RevitConverter
                     
                     // open Revit file
                     CompatibilityShims.Initialize();
-            return ProcessRevitFile(upgradeNeeded, resolvedRceVersion);
+                    return ProcessRevitFile(upgradeNeeded, resolvedRceVersion);
                 }
             }
             catch (RceUtility.RceNotInstalledException)
