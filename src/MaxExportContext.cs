@@ -1076,9 +1076,8 @@ namespace RevitConverter
             }
 
             string referringId = subGeometry.id;
-            if (_exportedInstances.ContainsKey(referringId))
+            if (_exportedInstances.TryGetValue(referringId, out double[] offset))
             {
-                _exportedInstances.TryGetValue(referringId, out double[] offset);
                 Transform offsetTrans = Transform.Identity;
                 offsetTrans.Origin -= new XYZ(offset[0], offset[1], offset[2]);
                 Util.IEDB_AppendSubGeometry(pGeometry, referringId, subGeometry.name, "", Util.ConvertMatrix(subGeometry.transform.Multiply(offsetTrans)));
